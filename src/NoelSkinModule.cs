@@ -724,6 +724,17 @@ public partial class NoelSkinModule : EverestModule {
 		return MathHelper.Lerp(a[row * 24 + i0], a[row * 24 + i1], f);
 	}
 
+	/// <summary>
+	/// The flower heart, centred where the pupil is drawn, in its colour, with its scale and rotation eased through
+	/// Layout.Flower's 24 keyframes, one loop every 2 s.
+	/// </summary>
+	private static void DrawFlower(TempleBigEyeball self, Image pupil) {
+		float t = self.Scene.TimeActive % 2f / 2f * 24;
+		int i0 = (int) t % 24;
+		float f = t - (int) t;
+		GFX.Game["danger/templeeye/Beltafen/Noel/flowerHeart"].DrawCentered(self.Position + pupil.Position, pupil.Color, pupil.Scale * Sampled(Layout.Flower, 0, i0, (i0 + 1) % 24, f), pupil.Rotation + Sampled(Layout.Flower, 1, i0, (i0 + 1) % 24, f));
+	}
+
 	private static void EntityAdded(On.Monocle.Entity.orig_Added orig, Entity self, Scene scene) {
 		orig(self, scene);
 		if (self is not TempleBigEyeball eye || scene is not Level level || !Friends() || !GFX.Game.Has("danger/templeeye/Beltafen/Noel/forestlord/idle00")) {

@@ -1,0 +1,33 @@
+// The start: the host's part and no more. Loads the skin helper and this mod as the mod loader does, wears the skin
+// named on the command line, builds a level and runs frames, printing the stand-ins' record, then unloads.
+// Usage: dotnet run --project example -- SKIN [AREA_SID] [ROOM]
+using Celeste;
+using Microsoft.Xna.Framework;
+using Monocle;
+using NoelSkin.Example;
+using Stubs;
+
+Level level = Host.Level(args.ElementAtOrDefault(0), args.ElementAtOrDefault(1) ?? "Celeste/5-MirrorTemple", args.ElementAtOrDefault(2) ?? "e-11");
+Console.WriteLine($"skin {args.ElementAtOrDefault(0) ?? "-"} in {level.Session.Area.SID} {level.Session.Level}");
+foreach (string id in new[] { "theo_crystal", "badeline_boss", "badeline_projectile" }) {
+	Console.WriteLine($"GetDefaultSkin({id}): {Host.DefaultSkin(id) ?? "null (the map's own)"}");
+}
+
+var player = new Player(new Vector2(160, 120));
+level.Add(player);
+
+for (int frame = 0; frame < 60; frame++) {
+	bool shown = frame is 0 or 59;
+	if (shown) {
+		Console.WriteLine($"-- frame {frame}");
+	}
+
+	Record.Entries.Clear();
+	Engine.Update();
+	foreach (object entry in Record.Entries.Where(e => shown || e is FMOD.Channel)) {
+		Console.WriteLine(entry);
+	}
+}
+
+Host.Module.Unload();
+Console.WriteLine("unloaded");
