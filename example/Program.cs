@@ -15,11 +15,20 @@ foreach (string id in new[] { "theo_crystal", "badeline_boss", "badeline_project
 
 var player = new Player(new Vector2(160, 120));
 level.Add(player);
+var tentacles = new ReflectionTentacles();
+level.Add(tentacles);
+tentacles.Create(0, 0, 1, [new Vector2(60, 40), new Vector2(90, 40)]);
+var eye = new TempleBigEyeball(new EntityData { Position = new Vector2(200, 60) }, Vector2.Zero);
+level.Add(eye);
 
 for (int frame = 0; frame < 60; frame++) {
 	bool shown = frame is 0 or 59;
 	if (shown) {
 		Console.WriteLine($"-- frame {frame}");
+	}
+
+	if (frame == 40) {
+		eye.Burst();
 	}
 
 	Record.Entries.Clear();

@@ -1,9 +1,3 @@
-using Celeste;
-using Microsoft.Xna.Framework;
-using Monocle;
-using NoelSkin.Example;
-using Xunit;
-
 // The module's hooks are static, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
