@@ -20,11 +20,26 @@ level.Add(tentacles);
 tentacles.Create(0, 0, 1, [new Vector2(60, 40), new Vector2(90, 40)]);
 var eye = new TempleBigEyeball(new EntityData { Position = new Vector2(200, 60) }, Vector2.Zero);
 level.Add(eye);
+var boss = new FinalBoss(new Vector2(100, 80));
+var spin = new CS06_StarJumpEnd();
+foreach (Entity entity in new Entity[] { boss, new FinalBossShot(new Vector2(100, 80), new Vector2(60, 30)), new BadelineBoost(new Vector2(220, 100)), new BadelineDummy(new Vector2(150, 100)), new BadelineDummy(new Vector2(170, 140)), spin, new NPC06_Badeline_Crying(new EntityData { Position = new Vector2(40, 120) }, Vector2.Zero) }) {
+	level.Add(entity);
+}
+
+spin.Spin(true);
 
 for (int frame = 0; frame < 60; frame++) {
-	bool shown = frame is 0 or 59;
+	bool shown = frame is 0 or 12 or 59;
 	if (shown) {
 		Console.WriteLine($"-- frame {frame}");
+	}
+
+	if (frame == 5) {
+		boss.OnPlayer(player);
+	}
+
+	if (frame == 30) {
+		spin.Spin(false);
 	}
 
 	if (frame == 40) {

@@ -6,6 +6,7 @@ namespace NoelSkin.Tests;
 public class LoadTests {
 	[Fact]
 	public void UnloadTakesTheHooksOffAndPutsTheParticleColoursBack() {
+		Host.Level(null).Update();
 		Color own = Player.P_Split.Color;
 		Level level = Host.Level("Beltafen_Noel_Friends");
 		level.Update();
