@@ -22,7 +22,7 @@ var eye = new TempleBigEyeball(new EntityData { Position = new Vector2(200, 60) 
 level.Add(eye);
 var boss = new FinalBoss(new Vector2(100, 80));
 var spin = new CS06_StarJumpEnd();
-foreach (Entity entity in new Entity[] { boss, new FinalBossShot(new Vector2(100, 80), new Vector2(60, 30)), new BadelineBoost(new Vector2(220, 100)), new BadelineDummy(new Vector2(150, 100)), new BadelineDummy(new Vector2(170, 140)), spin, new NPC06_Badeline_Crying(new EntityData { Position = new Vector2(40, 120) }, Vector2.Zero) }) {
+foreach (Entity entity in new Entity[] { boss, new FinalBossShot(new Vector2(100, 80), new Vector2(60, 30)), new BadelineBoost(new Vector2(220, 100)), new BadelineDummy(new Vector2(150, 100)), new BadelineDummy(new Vector2(170, 140)), spin, new NPC06_Badeline_Crying(new EntityData { Position = new Vector2(40, 120) }, Vector2.Zero), new TheoCrystalPedestal(new EntityData { Position = new Vector2(260, 140) }, Vector2.Zero) }) {
 	level.Add(entity);
 }
 
