@@ -53,5 +53,12 @@ for (int frame = 0; frame < 60; frame++) {
 	}
 }
 
+foreach (string key in new[] { "MADELINE", "BADELINE", "THEO", "CH1_END" }) {
+	Console.WriteLine($"Dialog {key}: \"{Dialog.Get(key)}\", clean \"{Dialog.Clean(key)}\"");
+}
+
+var slot = new OuiFileSelectSlot();
+slot.Setup();
+Console.WriteLine($"file select portrait {slot.Portrait!.Texture.AtlasPath} at scale {slot.Portrait.Scale}");
 Host.Module.Unload();
 Console.WriteLine("unloaded");
