@@ -38,6 +38,11 @@ for (int frame = 0; frame < 60; frame++) {
 		boss.OnPlayer(player);
 	}
 
+	if (frame == 10) {
+		level.Add(new Textbox("CH6_REFLECT_AFTER"));
+		level.Add(new MiniTextbox("CH6_REFLECT_MINI"));
+	}
+
 	if (frame == 30) {
 		spin.Spin(false);
 	}
