@@ -29,11 +29,6 @@ foreach (Entity entity in new Entity[] { boss, new FinalBossShot(new Vector2(100
 spin.Spin(true);
 
 for (int frame = 0; frame < 60; frame++) {
-	bool shown = frame is 0 or 12 or 59;
-	if (shown) {
-		Console.WriteLine($"-- frame {frame}");
-	}
-
 	if (frame == 5) {
 		boss.OnPlayer(player);
 	}
@@ -53,8 +48,9 @@ for (int frame = 0; frame < 60; frame++) {
 
 	Record.Entries.Clear();
 	Engine.Update();
-	foreach (object entry in Record.Entries.Where(e => shown || e is FMOD.Channel)) {
-		Console.WriteLine(entry);
+	// Every clip played, and the whole record of three frames
+	foreach (object entry in Record.Entries.Where(e => frame is 0 or 12 or 59 || e is FMOD.Channel)) {
+		Console.WriteLine($"frame {frame}: {entry}");
 	}
 }
 
