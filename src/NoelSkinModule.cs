@@ -17,12 +17,9 @@ using MethodInfo = System.Reflection.MethodInfo;
 using BindingFlags = System.Reflection.BindingFlags;
 using FieldInfo = System.Reflection.FieldInfo;
 using PropertyInfo = System.Reflection.PropertyInfo;
-using ParameterModifier = System.Reflection.ParameterModifier;
-using MethodBase = System.Reflection.MethodBase;
 using Logger = Celeste.Mod.Logger;
 using LogLevel = Celeste.Mod.LogLevel;
 using EverestModule = Celeste.Mod.EverestModule;
-using EverestModuleMetadata = Celeste.Mod.EverestModuleMetadata;
 using Everest = Celeste.Mod.Everest;
 
 namespace NoelSkin;
@@ -102,7 +99,7 @@ public partial class NoelSkinModule : EverestModule {
 			MethodInfo? getDefault = resprite?.GetMethod("GetDefaultSkin", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(string) }, null);
 			// The hook goes on only when the parameters and return type match.
 			if (getDefault?.ReturnType == typeof(string)) {
-				defaultSkin = new ILHook((MethodBase) getDefault, LeaveMapsOwn);
+				defaultSkin = new ILHook(getDefault, LeaveMapsOwn);
 			} else {
 				Logger.Log(LogLevel.Warn, "NoelSkin", "SkinModHelperPlus's RespriteBankModule.GetDefaultSkin(id, choice) not found: maps' own Theo is covered by the skin's");
 			}
