@@ -36,15 +36,15 @@ public partial class NoelSkinModule : EverestModule {
 	private static ILHook? defaultSkin;
 	private static SpriteBank? mapBank;
 
-	private static readonly FieldInfo TentacleVertices = typeof(ReflectionTentacles).GetField("vertices", BindingFlags.NonPublic | BindingFlags.Instance);
-	private static readonly FieldInfo TentacleVertexCount = typeof(ReflectionTentacles).GetField("vertexCount", BindingFlags.NonPublic | BindingFlags.Instance);
-	private static readonly FieldInfo TentacleArms = typeof(ReflectionTentacles).GetField("arms", BindingFlags.NonPublic | BindingFlags.Instance);
-	private static readonly FieldInfo TentacleFillers = typeof(ReflectionTentacles).GetField("fillers", BindingFlags.NonPublic | BindingFlags.Instance);
+	private static readonly FieldInfo TentacleVertices = typeof(ReflectionTentacles).GetField("vertices", Private);
+	private static readonly FieldInfo TentacleVertexCount = typeof(ReflectionTentacles).GetField("vertexCount", Private);
+	private static readonly FieldInfo TentacleArms = typeof(ReflectionTentacles).GetField("arms", Private);
+	private static readonly FieldInfo TentacleFillers = typeof(ReflectionTentacles).GetField("fillers", Private);
 
-	private static readonly FieldInfo ShotSprite = typeof(FinalBossShot).GetField("sprite", BindingFlags.NonPublic | BindingFlags.Instance);
-	private static readonly FieldInfo ShotSpeed = typeof(FinalBossShot).GetField("speed", BindingFlags.NonPublic | BindingFlags.Instance);
+	private static readonly FieldInfo ShotSprite = typeof(FinalBossShot).GetField("sprite", Private);
+	private static readonly FieldInfo ShotSpeed = typeof(FinalBossShot).GetField("speed", Private);
 
-	private static readonly FieldInfo BoostStretch = typeof(BadelineBoost).GetField("stretch", BindingFlags.NonPublic | BindingFlags.Instance);
+	private static readonly FieldInfo BoostStretch = typeof(BadelineBoost).GetField("stretch", Private);
 
 	private static readonly FieldInfo Ch6Spinning = typeof(CS06_StarJumpEnd).GetField("charactersSpinning", Private);
 	private static readonly FieldInfo Ch7Spinning = typeof(CS07_Ascend).GetField("spinning", Private);
@@ -96,7 +96,7 @@ public partial class NoelSkinModule : EverestModule {
 		On.Celeste.OuiFileSelectSlot.Setup += SlotSetup;
 		try {
 			Type? resprite = SkinModHelper()?.GetType().Assembly.GetType("Celeste.Mod.SkinModHelper.RespriteBankModule");
-			MethodInfo? getDefault = resprite?.GetMethod("GetDefaultSkin", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(string) }, null);
+			MethodInfo? getDefault = resprite?.GetMethod("GetDefaultSkin", Private | BindingFlags.Public, null, new[] { typeof(string), typeof(string) }, null);
 			// The hook goes on only when the parameters and return type match.
 			if (getDefault?.ReturnType == typeof(string)) {
 				defaultSkin = new ILHook(getDefault, LeaveMapsOwn);
@@ -250,7 +250,7 @@ public partial class NoelSkinModule : EverestModule {
 		private void Mark(float[] m, Vector2 n) {
 			// Clamping below 1 keeps s at 9 or less, so mid[s + 1] stays within its 11 entries.
 			// m[0] = .37 gives u = 3.7 and s = 3, a point 70% of the way from mid[3] to mid[4].
-			float u = System.Math.Clamp(m[0], 0f, .999f) * 10;
+			float u = Math.Clamp(m[0], 0f, .999f) * 10;
 			int s = (int) u;
 			var p = Vector2.Lerp(mid[s], mid[s + 1], u - s);
 			var axis = mid[s + 1] - mid[s];
