@@ -49,7 +49,7 @@ public partial class NoelSkinModule : EverestModule {
 	private static readonly FieldInfo Ch6Spinning = typeof(CS06_StarJumpEnd).GetField("charactersSpinning", Private);
 	private static readonly FieldInfo Ch7Spinning = typeof(CS07_Ascend).GetField("spinning", Private);
 
-	private static readonly ConditionalWeakTable<ReflectionTentacles, Sea> Seas = new();
+	private static readonly ConditionalWeakTable<ReflectionTentacles, TentacleMesh> TentacleMeshes = new();
 	private static readonly ConditionalWeakTable<BadelineDummy, StrongBox<int>> OwnDepth = new();
 
 	private static readonly FieldInfo PedestalSprite = typeof(TheoCrystalPedestal).GetField("sprite", Private | BindingFlags.Public);
@@ -143,7 +143,7 @@ public partial class NoelSkinModule : EverestModule {
 	/// Rebuilds the tentacle vertices on each render from the game's own, adding lit and shaded
 	/// rims and pixel marks, all drawn from the skin's sheet.
 	/// </summary>
-	private sealed class Sea {
+	private sealed class TentacleMesh {
 		private const int Quad = 6; // verts per segment: two triangles
 		private const int PerStrand = 66; // 1 root & 10 strand sections
 
@@ -160,7 +160,7 @@ public partial class NoelSkinModule : EverestModule {
 		private readonly float[] half = new float[11];
 		private readonly HashSet<long> white = [], shadow = [], outline = [];
 
-		public Sea(MTexture sheet, Color tint) {
+		public TentacleMesh(MTexture sheet, Color tint) {
 			Sheet = sheet;
 			this.tint = tint;
 			shadowRim = Dim(tint, .5f);
@@ -196,9 +196,9 @@ public partial class NoelSkinModule : EverestModule {
 				mid[0] = (P(src, at + Quad + 1) + P(src, at + Quad + 5)) / 2;
 				half[0] = axis.Length() / 2;
 				var lit = tint;
-				var check = shadowRim;
+				var shaded = shadowRim;
 				if (flip) {
-					(check, lit) = (lit, check);
+					(shaded, lit) = (lit, shaded);
 				}
 
 				// Rims go into the buffer before the strand's own segments, so the segments, drawn
@@ -219,9 +219,9 @@ public partial class NoelSkinModule : EverestModule {
 					// The rim on the first section, next to the root, is cut to 35% brightness.
 					float s = k == 1 ? .35f : 1;
 					var c1 = Dim(lit, s);
-					var c2 = Dim(check, s);
+					var c2 = Dim(shaded, s);
 					Corners(tl - d + o, tr - d, tr + d / 2, tl + d / 2 + o, rimUV, rimUV, rimUV, rimUV, lit, c1, c1, lit);
-					Corners(br - d / 2 + o, bl - d / 2, bl + d, br + d + o, rimUV, rimUV, rimUV, rimUV, check, c2, c2, check);
+					Corners(br - d / 2 + o, bl - d / 2, bl + d, br + d + o, rimUV, rimUV, rimUV, rimUV, shaded, c2, c2, shaded);
 				}
 
 				// The strand's own segments over the rims, mirrored across the strip when flipped
@@ -307,17 +307,17 @@ public partial class NoelSkinModule : EverestModule {
 			// A positive m[5] also fills the diamond's middle, at 45% of its size.
 			if (m[5] > 0) {
 				float a = .45f * f, b = .45f * e;
-				var pos = Corner(a, 0);
-				var maxX = Corner(0, b);
-				var negX = Corner(-a, 0);
-				var negY = Corner(0, -b);
-				int left2 = (int) MathF.Floor(MathF.Min(MathF.Min(pos.X, maxX.X), MathF.Min(negX.X, negY.X)));
-				int right2 = (int) MathF.Floor(MathF.Max(MathF.Max(pos.X, maxX.X), MathF.Max(negX.X, negY.X)));
-				int top2 = (int) MathF.Floor(MathF.Min(MathF.Min(pos.Y, maxX.Y), MathF.Min(negX.Y, negY.Y)));
-				int bottom2 = (int) MathF.Floor(MathF.Max(MathF.Max(pos.Y, maxX.Y), MathF.Max(negX.Y, negY.Y)));
-				for (int y = top2; y <= bottom2; y++) {
-					for (int x = left2; x <= right2; x++) {
-						if (InQuad(pos, maxX, negX, negY, x + .5f, y + .5f) && On(x, y))
+				var innerTop = Corner(a, 0);
+				var innerRight = Corner(0, b);
+				var innerLeft = Corner(-a, 0);
+				var innerBottom = Corner(0, -b);
+				int minX = (int) MathF.Floor(MathF.Min(MathF.Min(innerTop.X, innerRight.X), MathF.Min(innerLeft.X, innerBottom.X)));
+				int maxX = (int) MathF.Floor(MathF.Max(MathF.Max(innerTop.X, innerRight.X), MathF.Max(innerLeft.X, innerBottom.X)));
+				int minY = (int) MathF.Floor(MathF.Min(MathF.Min(innerTop.Y, innerRight.Y), MathF.Min(innerLeft.Y, innerBottom.Y)));
+				int maxY = (int) MathF.Floor(MathF.Max(MathF.Max(innerTop.Y, innerRight.Y), MathF.Max(innerLeft.Y, innerBottom.Y)));
+				for (int y = minY; y <= maxY; y++) {
+					for (int x = minX; x <= maxX; x++) {
+						if (InQuad(innerTop, innerRight, innerLeft, innerBottom, x + .5f, y + .5f) && On(x, y))
 							white.Add(Key(x, y));
 					}
 				}
@@ -355,7 +355,7 @@ public partial class NoelSkinModule : EverestModule {
 				// The second test must use 2 * err from before the x step changed err. Both tests
 				// can pass in one round, which steps diagonally.
 				int doubled = 2 * err;
-				if (2 * err > -dy) {
+				if (doubled > -dy) {
 					err -= dy;
 					x0 += sx;
 				}
@@ -1159,7 +1159,7 @@ public partial class NoelSkinModule : EverestModule {
 	private static void TentaclesCreate(On.Celeste.ReflectionTentacles.orig_Create orig, ReflectionTentacles self, float fearDistance, int slideUntilIndex, int layer, List<Vector2> startNodes) {
 		orig(self, fearDistance, slideUntilIndex, layer, startNodes);
 		// Dropped first, so a recreate without the skin falls back to the game's drawing.
-		Seas.Remove(self);
+		TentacleMeshes.Remove(self);
 		if (TentacleArms == null || TentacleFillers == null || TentacleVertices == null || TentacleVertexCount == null || !Friends() || !GFX.Game.Has("scenery/tentacles/Beltafen/Noel/sheet")) {
 			return;
 		}
@@ -1191,11 +1191,11 @@ public partial class NoelSkinModule : EverestModule {
 		TentacleFillers.SetValue(self, fillers);
 		// A layer outside Layout.Light uses its nearest end.
 		float light = Layout.Light[Math.Clamp(layer, 0, Layout.Light.Length - 1)];
-		Seas.Add(self, new Sea(sheet, new Color(light, light, light)));
+		TentacleMeshes.Add(self, new TentacleMesh(sheet, new Color(light, light, light)));
 	}
 
 	private static void TentaclesRender(On.Celeste.ReflectionTentacles.orig_Render orig, ReflectionTentacles self) {
-		if (!Seas.TryGetValue(self, out Sea? sea) || self.Scene is not Level level) {
+		if (!TentacleMeshes.TryGetValue(self, out TentacleMesh? mesh) || self.Scene is not Level level) {
 			orig(self);
 			return;
 		}
@@ -1206,16 +1206,16 @@ public partial class NoelSkinModule : EverestModule {
 			return;
 		}
 
-		sea.Build((VertexPositionColorTexture[]) TentacleVertices.GetValue(self)!, count);
-		if (sea.Count <= 0) {
+		mesh.Build((VertexPositionColorTexture[]) TentacleVertices.GetValue(self)!, count);
+		if (mesh.Count <= 0) {
 			return;
 		}
 
 		// The gameplay sprite batch is ended around the raw vertex draw and restarted for the
 		// entities after it.
 		GameplayRenderer.End();
-		Engine.Graphics.GraphicsDevice.Textures[0] = sea.Sheet.Texture.Texture_Safe;
-		GFX.DrawVertices(level.Camera.Matrix, sea.Vertices, sea.Count, GFX.FxTexture);
+		Engine.Graphics.GraphicsDevice.Textures[0] = mesh.Sheet.Texture.Texture_Safe;
+		GFX.DrawVertices(level.Camera.Matrix, mesh.Vertices, mesh.Count, GFX.FxTexture);
 		GameplayRenderer.Begin();
 	}
 
