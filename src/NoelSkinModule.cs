@@ -572,8 +572,8 @@ public partial class NoelSkinModule : EverestModule {
 		}
 
 		// Her voice replaces the portrait's own talk sound
-		if (talker != null && SourceInstance?.GetValue(talker) is EventInstance portraitHush) {
-			portraitHush.setVolume(0);
+		if (talker != null && SourceInstance?.GetValue(talker) is EventInstance portraitTalk) {
+			portraitTalk.setVolume(0);
 		}
 
 		bool spoken = false;
@@ -651,8 +651,8 @@ public partial class NoelSkinModule : EverestModule {
 			return;
 		}
 
-		var call = CharBus() ?? (lowLevel.getMasterChannelGroup(out var group) == RESULT.OK ? group : null);
-		var result = lowLevel.playSound(sound, call, true, out var channel);
+		var channelGroup = CharBus() ?? (lowLevel.getMasterChannelGroup(out var group) == RESULT.OK ? group : null);
+		var result = lowLevel.playSound(sound, channelGroup, true, out var channel);
 		if (result != RESULT.OK) {
 			// Only the first failure is logged, but every failure skips the clip.
 			if (!playFailed) {
