@@ -728,8 +728,9 @@ public partial class NoelSkinModule : EverestModule {
 	private static void DrawFlower(TempleBigEyeball self, Image pupil) {
 		float t = self.Scene.TimeActive % 2f / 2f * 24;
 		int i0 = (int) t % 24;
+		int i1 = (i0 + 1) % 24;
 		float f = t - (int) t;
-		GFX.Game["danger/templeeye/Beltafen/Noel/flowerHeart"].DrawCentered(self.Position + pupil.Position, pupil.Color, pupil.Scale * Sampled(Layout.Flower, 0, i0, (i0 + 1) % 24, f), pupil.Rotation + Sampled(Layout.Flower, 1, i0, (i0 + 1) % 24, f));
+		GFX.Game["danger/templeeye/Beltafen/Noel/flowerHeart"].DrawCentered(self.Position + pupil.Position, pupil.Color, pupil.Scale * Sampled(Layout.Flower, 0, i0, i1, f), pupil.Rotation + Sampled(Layout.Flower, 1, i0, i1, f));
 	}
 
 	private static void EntityAdded(On.Monocle.Entity.orig_Added orig, Entity self, Scene scene) {
